@@ -20,7 +20,7 @@ public sealed class BoothSettings
     public bool MirrorPreview { get; set; } = true;
     public double CameraAspect { get; set; } = 16d / 9d;
     public bool Animation { get; set; } = true;
-    public Dictionary<Shortcut, int> ShortcutKeys { get; set; } = new(Shortcuts.Defaults);
+    public Dictionary<Shortcut, int> ShortcutKeys { get; set; } = Shortcuts.Defaults.ToDictionary(p => p.Key, p => p.Value);
 
     /// <summary>
     /// Falls back to the built-in default when the saved map lacks an entry, such as a shortcut the

@@ -139,7 +139,7 @@ public sealed class CaptureForm : Form
                 if (flow.Page is GuestPage.Camera or GuestPage.Capturing)
                 {
                     // This steps back page by page until Start, or until Back refuses to move.
-                    while (flow.Back() && flow.Page != GuestPage.Start) { }
+                    while (flow.Back() && flow.Page != GuestPage.Home) { }
                     messageUntil = DateTime.UtcNow.AddSeconds(8);
                 }
             }
@@ -169,7 +169,7 @@ public sealed class CaptureForm : Form
             else if (canvas.ShowShare) canvas.ShowShare = false;
             else if (!settings.Touch && flow.Page == GuestPage.Result) { if (flow.Done()) ClearGuestResult(); }
             else if (flow.Back())
-            { canvas.Message = ""; if (flow.Page == GuestPage.Camera) canvas.PhotoNumber = 1; if (flow.Page == GuestPage.Start) ClearGuestResult(); }
+            { canvas.Message = ""; if (flow.Page == GuestPage.Camera) canvas.PhotoNumber = 1; if (flow.Page == GuestPage.Home) ClearGuestResult(); }
         }
         else if (action == GuestAction.Shutter) await CapturePhotos();
         else if (action == GuestAction.Settings) { RefreshCameras(); OpenPanel(SettingsPanel); }
@@ -362,7 +362,7 @@ public sealed class CaptureForm : Form
         }
         rows.Add(new(PanelKind.Button, "Voltar aos atalhos padrão", "", _ =>
         {
-            settings.ShortcutKeys = new Dictionary<Shortcut, int>(Shortcuts.Defaults);
+            settings.ShortcutKeys = Shortcuts.Defaults.ToDictionary(p => p.Key, p => p.Value);
             settings.Save();
             recording = null;
             canvas.Recording = false;
@@ -606,13 +606,13 @@ public sealed class CaptureForm : Form
                 JsonObject layout = JsonModel.Layouts(record.Event)[i]!.AsObject();
                 // A preview without the background is added first, so slot i exists and the list
                 // index matches the layout index even if the background fails.
-                canvas.LayoutImages.Add(Rendering.Compose(layout, null, Array.Empty<Bitmap>(), previewOnly: true, 500));
+                canvas.LayoutImages.Add(Rendering.Compose(layout, null, Array.Empty<Bitmap>(), placeholders: true, 500));
                 canvas.Invalidate();
                 try
                 {
                     using Image? background = await LoadImage(JsonModel.Text(layout, "background"), 700);
                     if (closing) break;
-                    Bitmap preview = Rendering.Compose(layout, background, Array.Empty<Bitmap>(), previewOnly: true, 500);
+                    Bitmap preview = Rendering.Compose(layout, background, Array.Empty<Bitmap>(), placeholders: true, 500);
                     // The placeholder is swapped out before it is disposed, for the same reason as
                     // the gallery image.
                     var previous = canvas.LayoutImages[i];
@@ -644,7 +644,7 @@ public sealed class CaptureForm : Form
         }
         // Without touch, a notice on the start page clears itself once messageUntil passes (8 s
         // after a failed session).
-        if (!settings.Touch && flow.Page == GuestPage.Start && canvas.Message.Length > 0 && DateTime.UtcNow >= messageUntil)
+        if (!settings.Touch && flow.Page == GuestPage.Home && canvas.Message.Length > 0 && DateTime.UtcNow >= messageUntil)
         {
             canvas.Message = "";
             canvas.Invalidate();

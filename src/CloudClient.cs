@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace LedMirror;
 public sealed class ApiException: Exception{public ApiException(string message,HttpStatusCode status):base(message){Status=status;}public HttpStatusCode Status{get;}}
 public sealed class CloudClient: IDisposable{
- public const string Site="https://ralnorio.com.br";readonly HttpClient http;
+ public static readonly string Site=Environment.GetEnvironmentVariable("LEDMIRROR_SITE") is { Length:>0 } site?site:"https://ralnorio.com.br";readonly HttpClient http;
  public LoginSession Session{get;}public CloudClient(LoginSession session,HttpMessageHandler?handler=null){Session=session;http=new HttpClient(handler??new HttpClientHandler{AllowAutoRedirect=false}){BaseAddress=new Uri(Site),Timeout=TimeSpan.FromSeconds(60)};http.DefaultRequestHeaders.Authorization=new AuthenticationHeaderValue("Bearer",session.Token);http.DefaultRequestHeaders.UserAgent.ParseAdd("BrinoTia/0.1.1 Windows");}
  static async Task<JsonNode> Read(HttpResponseMessage response){string text=await response.Content.ReadAsStringAsync();JsonNode?json=null;try{json=JsonNode.Parse(text);}catch{}
   // Errors use the server's "error" text when present, else a generic message with the status

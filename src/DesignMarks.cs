@@ -2,6 +2,8 @@ using System.Numerics;
 
 namespace LedMirror;
 
+public enum TintKind { Solid, Linear, Radial }
+
 /// <summary>
 /// Como uma forma é pintada: cor chapada, gradiente linear ou gradiente radial.
 /// </summary>
@@ -75,7 +77,7 @@ public sealed class VPath {
             .Close();
     }
 
-    public static VPath Round(float x, float y, float w, float h, float r) {
+    public static VPath Round(float x, float y, float w, float h, float r = 0) {
         // The radius is limited to half the shorter side. A negative radius becomes 0, which gives
         // sharp corners.
         r = Math.Clamp(r, 0, Math.Min(w, h) / 2);

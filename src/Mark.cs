@@ -57,13 +57,12 @@ public sealed class Sketch : List<Mark>
 		var t = tint;
 		// A fixed tint has no points to place, so only gradient-style tints get their anchors
 		// moved into world space.
-		if (t.Kind != TintKind.Fixed)
+		if (t.Kind != TintKind.Solid)
 		{
-			t.P0 = At(tint.P0);
-			t.P1 = At(tint.P1);
+			t = t with { P0 = At(tint.P0), P1 = At(tint.P1) };
 			// Radius is a length, so it takes the length scale K rather than the matrix; under a
 			// uniform 2x scale K is 2 and a radius of 5 becomes 10.
-			t.Radius = tint.Radius * K;
+			t = t with { Radius = tint.Radius * K };
 		}
 
 		Add(new FillMark(world, t));

@@ -98,8 +98,10 @@ public sealed class Printing
                 {
                     if (e.Graphics == null) return;
                     var area = e.PageSettings.PrintableArea; // 1/100" device units
+                    // Mono leaves the printable area empty; the paper's own size stands in for it.
+                    if (area.Width <= 0 || area.Height <= 0) { var size = e.PageSettings.PaperSize; area = new RectangleF(0, 0, Math.Min(size.Width, size.Height), Math.Max(size.Width, size.Height)); }
                     var w = area.Width; var h = area.Height;
-                    if (e.PageSettings.Landscape) (w, h) = (h, w); // area is expressed in portrait
+                    if (e.PageSettings.Landscape) (w, h) = (h, w); // both are taken in portrait
                     // Uniform scale keeps the aspect ratio; the image is letterboxed inside the
                     // printable area.
                     var scale = Math.Min(w / image.Width, h / image.Height);
