@@ -10,7 +10,7 @@ namespace LedMirror;
 /// </summary>
 public sealed class GuestCanvas : Control
 {
-    static readonly Color Ink = Color.FromArgb(13, 23, 19), Surface = Color.FromArgb(24, 40, 33), Neon = Color.FromArgb(181, 255, 36);
+    static readonly Color Ink = Theme.Ink, Surface = Theme.Surface, Neon = Theme.Neon;
     static readonly Color Row = Color.FromArgb(36, 60, 50), Soft = Color.FromArgb(200, 214, 206);
     // Font 0 of the marks; Windows falls back to its sans face when Segoe UI is missing.
     static readonly FontFamily Sans = new Font("Segoe UI", 100, FontStyle.Bold, GraphicsUnit.Pixel).FontFamily;

@@ -47,7 +47,9 @@ public static class Store
         else File.Move(temporary, file);
     }
 
-    public static void Json<T>(string path, T value) => Atomic(path, JsonSerializer.SerializeToUtf8Bytes(value, new JsonSerializerOptions { WriteIndented = true }));
+    static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
+
+    public static void Json<T>(string path, T value) => Atomic(path, JsonSerializer.SerializeToUtf8Bytes(value, Indented));
 
     static string SessionFile => Path.Combine(Root, "session.json");
 
