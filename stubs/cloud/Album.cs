@@ -1,4 +1,4 @@
-// Stand-in for the cloud server: an event's photo album, kept in memory.
+// Stand-in for the cloud server: an event's photo album, kept by its Account.
 namespace LedMirror;
 
 public sealed class Album(string id, string path, string name)

@@ -1,6 +1,7 @@
-// Stand-in for the cloud server: a small in-memory replacement for the API routes that
-// src/CloudClient.cs and src/UploadQueue.cs call, listening on 127.0.0.1 for local runs.
-// Usage: dotnet CloudStub.dll <port>
+// Stand-in for the cloud server: a small replacement for the API routes that src/CloudClient.cs
+// and src/UploadQueue.cs call, listening on 127.0.0.1 for local runs. It keeps its data in the
+// data folder, read at start and written after each request that changes it.
+// Usage: dotnet CloudStub.dll <port> <data folder>
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -16,6 +17,7 @@ public static class Program
     static readonly JsonSerializerOptions Output = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     static readonly Dictionary<string, Account> accounts = new(StringComparer.OrdinalIgnoreCase);
     static readonly Dictionary<string, Account> sessions = new();
+    static string data = "";
 
     public static async Task Main(string[] args)
     {
@@ -24,13 +26,21 @@ public static class Program
             var account = new Account(Text(item!, "id"), Text(item!, "email"), Text(item!, "password"));
             accounts[account.Email] = account;
         }
+        data = Directory.CreateDirectory(args[1]).FullName;
+        foreach (var account in accounts.Values)
+            account.Read(Path.Combine(data, account.Id));
+        string stored = Path.Combine(data, "sessions.json");
+        if (File.Exists(stored))
+            foreach (var (token, email) in JsonNode.Parse(File.ReadAllText(stored))!.AsObject())
+                if (accounts.TryGetValue(email!.GetValue<string>(), out var account))
+                    sessions[token] = account;
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{int.Parse(args[0])}/");
         listener.Start();
         Console.WriteLine($"Nuvem substituta em http://127.0.0.1:{args[0]}/");
         while (true)
         {
-            // One request at a time, so the in-memory data needs no locks.
+            // One request at a time, so the data needs no locks.
             var context = await listener.GetContextAsync();
             using var buffer = new MemoryStream();
             await context.Request.InputStream.CopyToAsync(buffer);
@@ -60,13 +70,15 @@ public static class Program
                 return Fail(401, "E-mail ou senha incorretos.");
             string token = Hex();
             sessions[token] = found;
+            WriteSessions();
             return Ok(new JsonObject { ["token"] = token, ["user"] = new JsonObject { ["id"] = found.Id, ["email"] = found.Email } });
         }
         string auth = request.Headers["Authorization"] ?? "";
         string bearer = auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth[7..] : "";
         if (method == "POST" && path == "/api/auth/logout")
         {
-            sessions.Remove(bearer);
+            if (sessions.Remove(bearer))
+                WriteSessions();
             return Ok(new JsonObject());
         }
         var parts = path.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
@@ -74,7 +86,15 @@ public static class Program
             return Fail(404, "Rota não encontrada.");
         if (!sessions.TryGetValue(bearer, out var account))
             return Fail(401, "Sessão expirada. Entre novamente.");
-        var rest = parts[2..];
+        var reply = Device(account, method, parts[2..], request, body);
+        // A change is written as soon as it is made, so the next start finds it.
+        if (method != "GET" && reply.Item1 == 200)
+            account.Write(Path.Combine(data, account.Id));
+        return reply;
+    }
+
+    static (int, JsonNode?, byte[]?, string) Device(Account account, string method, string[] rest, HttpListenerRequest request, byte[] body)
+    {
         switch (method, rest.Length, rest[0])
         {
             case ("GET", 1, "events"):
@@ -159,7 +179,18 @@ public static class Program
         return Ok(new JsonObject { ["photoPath"] = photo.Path });
     }
 
-    static string Text(JsonNode node, string key) => node[key]?.GetValue<string>() ?? "";
+    static void WriteSessions() =>
+        Replace(Path.Combine(data, "sessions.json"),
+            Encoding.UTF8.GetBytes(new JsonObject(sessions.Select(s => KeyValuePair.Create(s.Key, (JsonNode?)s.Value.Email))).ToJsonString()));
+
+    // Written beside the file and moved over it, so a stop mid-write leaves no half file.
+    internal static void Replace(string file, byte[] bytes)
+    {
+        File.WriteAllBytes(file + ".tmp", bytes);
+        File.Move(file + ".tmp", file, true);
+    }
+
+    internal static string Text(JsonNode node, string key) => node[key]?.GetValue<string>() ?? "";
 
     static string Hex() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
 
