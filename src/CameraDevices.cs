@@ -39,6 +39,8 @@ public static class CameraDevices
                     moniker.GetDisplayName(null!, null!, out var id);
                     devices.Add(new CameraDevice(index, name.ToString()!, id));
                 }
+                // A device that can't be read is left out; the rest of the list is still built.
+                catch { }
                 finally
                 {
                     if (bag != null) Marshal.ReleaseComObject(bag);

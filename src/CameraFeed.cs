@@ -77,7 +77,19 @@ public sealed class CameraFeed : IDisposable
         }
     }
 
-    public void Dispose() => cancel?.Cancel();
+    public void Dispose()
+    {
+        cancel?.Cancel();
+        cancel?.Dispose();
+        cancel = null;
+        lock (gate)
+        {
+            frame?.Dispose();
+            frame = null;
+            preview?.Dispose();
+            preview = null;
+        }
+    }
 
     private void Capture(CameraDevice device, CancellationToken token)
     {

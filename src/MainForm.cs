@@ -84,7 +84,8 @@ public sealed class MainForm : Form
             status.Text = $"{records.Count} evento(s) · {sent} envio(s) concluído(s).";
         }
         catch (Exception ex) { status.Text = ex.Message; Theme.Error(ex); }
-        finally { syncing = false; }
+        // A sign-in during the await found syncing set and returned, so the new account syncs now.
+        finally { syncing = false; if (!ReferenceEquals(api, client)) await Sync(); }
     }
 
     async Task Start(EventRecord chosen)
