@@ -10,10 +10,10 @@ public static class Rendering
     public static RectangleF SlotRect(JsonNode slot, float w, float h)
     {
         // x and y scale by paper width and height, e.g. x 0.1 on 1200 px gives 120.
-        float frameWidth = (float)JsonModel.Number(slot, "x", 0) * w, frameHeight = (float)JsonModel.Number(slot, "y", 0) * h;
+        float left = (float)JsonModel.Number(slot, "x", 0) * w, top = (float)JsonModel.Number(slot, "y", 0) * h;
         // Both size and height scale by width, so equal values give a square slot on any paper;
         // height defaults to size.
-        return new RectangleF(frameWidth, frameHeight, (float)JsonModel.Number(slot, "size", 0.8) * w, (float)JsonModel.Number(slot, "height", JsonModel.Number(slot, "size", 0.8)) * w);
+        return new RectangleF(left, top, (float)JsonModel.Number(slot, "size", 0.8) * w, (float)JsonModel.Number(slot, "height", JsonModel.Number(slot, "size", 0.8)) * w);
     }
 
     /// <summary>
