@@ -752,12 +752,12 @@ public sealed class CaptureForm : Form
                 }
                 if (show != null)
                 {
-                    float slotArea = Rendering.SlotAspect(SelectedLayout, i);
-                    show.Capture(i, MirrorShow.Now(), slotArea);
+                    float slotAspect = Rendering.SlotAspect(SelectedLayout, i);
+                    show.Capture(i, MirrorShow.Now(), slotAspect);
                     int screen = Math.Max(canvas.Width, canvas.Height);
                     var (photo, thumb) = await Task.Run(() =>
-                        (Rendering.Cover(original, slotArea, screen * 3 / 4),
-                         Rendering.Cover(original, slotArea, screen / 5)));
+                        (Rendering.Cover(original, slotAspect, screen * 3 / 4),
+                         Rendering.Cover(original, slotAspect, screen / 5)));
                     retained.Add(photo);
                     retained.Add(thumb);
                     show.Photo(i, photo, thumb);
@@ -791,9 +791,9 @@ public sealed class CaptureForm : Form
                 if (show != null)
                 {
                     int screen = Math.Max(canvas.Width, canvas.Height);
-                    Bitmap scroll = await Task.Run(() => Scaled(composed, screen * 3 / 4));
-                    retained.Add(scroll);
-                    show.Montage(scroll, (float)composed.Width / composed.Height, MirrorShow.Now());
+                    Bitmap montage = await Task.Run(() => Scaled(composed, screen * 3 / 4));
+                    retained.Add(montage);
+                    show.Montage(montage, (float)composed.Width / composed.Height, MirrorShow.Now());
                 }
                 if (show != null) await Until(show.ReviewEnd(count - 1));
                 result?.Dispose();
