@@ -380,8 +380,8 @@ public sealed class CaptureForm : Form
     void RecordKey(int key)
     {
         if (recording is not { } shortcut) return;
-        // 27 is Escape, which cancels recording without changing the key.
-        if (key == 27)
+        // Escape cancels recording without changing the key.
+        if (key == Shortcuts.Escape)
         {
             recording = null;
             canvas.Recording = false;
