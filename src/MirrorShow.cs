@@ -233,14 +233,14 @@ public sealed class MirrorShow
             var reveal = paperKnown ? Reveal() : shots[^1].Captured + 0.9;
             if (now >= reveal) Rain(sk, (float)(now - reveal), w, h, s);
         }
-        if (said is { } said2)
+        if (said is { } line)
         {
             // For 0.2 s the old line fades out under the new one. Countdown numbers are excluded
             // because Number draws its own outgoing digit.
-            if (said2.Since < 0.2 && said2.Kind != Kind.Number)
-                if (Say(now - said2.Since - 0.001) is { Kind: not Kind.Number } previous)
-                    Speak(sk, previous, w, h, stringMax, (float)(1 - said2.Since / 0.2));
-            Speak(sk, said2, w, h, stringMax, 1);
+            if (line.Since < 0.2 && line.Kind != Kind.Number)
+                if (Say(now - line.Since - 0.001) is { Kind: not Kind.Number } previous)
+                    Speak(sk, previous, w, h, stringMax, (float)(1 - line.Since / 0.2));
+            Speak(sk, line, w, h, stringMax, 1);
         }
 
         foreach (var shot in shots)
@@ -482,15 +482,15 @@ public sealed class MirrorShow
         var begin = Reveal();
         if (now < begin) return;
         float p = Smooth(Seg((float)(now - begin), 0, 0.6f));
-        var (at, full, fullH) = SheetBox(w, h);
+        var (at, full, _) = SheetBox(w, h);
         full *= 1.04f - 0.04f * p;
-        float set = full / sheetAspect;
-        float x = -full / 2, y = -set / 2;
+        float tall = full / sheetAspect;
+        float x = -full / 2, y = -tall / 2;
         var saved = sk.M;
         sk.M = Matrix3x2.CreateRotation(-2 * p * MathF.PI / 180) * Matrix3x2.CreateTranslation(at.X, at.Y) * saved;
-        sk.Fill(VPath.Round(x + full * 0.012f, y + full * 0.022f, full, set, full * 0.01f), A(80, Color.Black));
-        sk.Picture(sheet!, new RectangleF(x, y, full, set));
-        sk.Line(VPath.Round(x, y, full, set, full * 0.01f), A(70, Color.Black), full * 0.003f);
+        sk.Fill(VPath.Round(x + full * 0.012f, y + full * 0.022f, full, tall, full * 0.01f), A(80, Color.Black));
+        sk.Picture(sheet, new RectangleF(x, y, full, tall));
+        sk.Line(VPath.Round(x, y, full, tall, full * 0.01f), A(70, Color.Black), full * 0.003f);
         sk.M = saved;
     }
 
@@ -503,8 +503,7 @@ public sealed class MirrorShow
 
     (PointF center, float width) Hanging(int index, float aspect, float degrees, float w, float h)
     {
-        int n = Count;
-        float x = w * (index + 1) / (n + 1);
+        float x = w * (index + 1) / (Count + 1);
         float cw = ThumbWidth(aspect, w, h);
         float tall = CardHeight(aspect, cw);
         // The card hangs 3 % below the clip.
@@ -581,15 +580,15 @@ public sealed class MirrorShow
         float x = -cw / 2, y = -cardH / 2;
         // Prefer the requested size and fall back to the other. With neither image, nothing is
         // drawn.
-        object perso = (big ? shot.Big ?? shot.Small : shot.Small ?? shot.Big)!;
-        if (perso == null)
+        object image = big ? shot.Big ?? shot.Small : shot.Small ?? shot.Big;
+        if (image == null)
         {
             return;
         }
         var m = sk.M;
         sk.M = Matrix3x2.CreateRotation(degrees * MathF.PI / 180) * Matrix3x2.CreateTranslation(c.X, c.Y) * m;
         sk.Fill(VPath.Round(x + cw * 0.012f, y + cw * 0.022f, cw, cardH, cw * 0.01f), A(80, Color.Black));
-        sk.Picture(perso!, new RectangleF(x, y, cw, cardH));
+        sk.Picture(image, new RectangleF(x, y, cw, cardH));
         if (develop < 1) sk.Fill(VPath.Round(x, y, cw, cardH), A((int)(255 * (1 - develop)), Color.FromArgb(244, 248, 240)));
         sk.Line(VPath.Round(x, y, cw, cardH), A(70, Color.Black), Math.Max(1, cw * 0.003f));
         sk.M = m;
