@@ -45,7 +45,7 @@ public sealed class MainForm : Form
         bottom.Controls.Add(Theme.Button("Minha conta no site", (_, _) => LoginForm.OpenSite("/")));
         bottom.Controls.Add(status);
         Controls.Add(events); Controls.Add(tools); Controls.Add(top); Controls.Add(bottom);
-        events.DoubleClick += async (_, _) => { if (api is not null && events.SelectedItem is EventRecord r) { EventRecord selected = r; await Start(selected); } };
+        events.DoubleClick += async (_, _) => { if (api is not null && events.SelectedItem is EventRecord selected) await Start(selected); };
         // A stored session skips the login dialog; without one, sign-in is asked on first show.
         Shown += async (_, _) => { var saved = Store.Session(); if (saved is not null) { api = new CloudClient(saved); account.Text = saved.Email; await Sync(); } else await SignIn(); };
         // Skips the tick while a sync runs, so the timer and the Sync button never send the queue
