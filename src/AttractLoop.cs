@@ -68,8 +68,8 @@ public static class AttractLoop
             var radius = (2.2f + 4.2f * Hash(i, 5)) * s;
             // Squaring the sine keeps the twinkle between 0.35 and 1.0 and never negative.
             var glow = 0.35f + 0.65f * MathF.Pow(MathF.Sin(time * (1.1f + Hash(i, 6)) + i * 1.3f), 2f);
-            sketch.Fill(VPath.Ellipse(x, y, radius * 3f, radius * 3f), (Tint)A((int)(28f * glow), i % 3 == 0 ? Mint : Neon));
-            sketch.Fill(VPath.Ellipse(x, y, radius, radius), (Tint)A((int)(200f * glow), i % 4 == 0 ? Color.White : Neon));
+            sketch.Fill(VPath.Ellipse(x, y, radius * 3f, radius * 3f), A((int)(28f * glow), i % 3 == 0 ? Mint : Neon));
+            sketch.Fill(VPath.Ellipse(x, y, radius, radius), A((int)(200f * glow), i % 4 == 0 ? Color.White : Neon));
         }
 
         // Advances 5 times a second; every third light is bright, so the bright pattern appears to
@@ -121,8 +121,8 @@ public static class AttractLoop
             // Skips sparks smaller than half a pixel near the ends of the fade.
             if (radius > 0.5f)
             {
-                sketch.Fill(VPath.Star(x, y, radius * 1.9f), (Tint)A(70, Neon));
-                sketch.Fill(VPath.Star(x, y, radius), (Tint)Color.White);
+                sketch.Fill(VPath.Star(x, y, radius * 1.9f), A(70, Neon));
+                sketch.Fill(VPath.Star(x, y, radius), Color.White);
             }
         }
 
@@ -172,15 +172,15 @@ public static class AttractLoop
             var angle = (i * 36 + t * 12f) * MathF.PI / 180f;
             const float spread = 0.06f;
             var length = 2.4f * radius;
-            sketch.Fill(VPath.Poly(true, new[] { cx, cy, cx + MathF.Cos(angle - spread) * length, cy + MathF.Sin(angle - spread) * length, cx + MathF.Cos(angle + spread) * length, cy + MathF.Sin(angle + spread) * length }), (Tint)A(16, Neon));
+            sketch.Fill(VPath.Poly(true, new[] { cx, cy, cx + MathF.Cos(angle - spread) * length, cy + MathF.Sin(angle - spread) * length, cx + MathF.Cos(angle + spread) * length, cy + MathF.Sin(angle + spread) * length }), A(16, Neon));
         }
         var core = radius * pulse;
         sketch.Fill(VPath.Ellipse(cx, cy, core * 1.18f, core * 1.18f), Tint.Radial(cx, cy, core * 1.18f, A(60, Neon), A(0, Neon)));
-        sketch.Fill(VPath.Ellipse(cx, cy, core, core), (Tint)A(175, Ink));
+        sketch.Fill(VPath.Ellipse(cx, cy, core, core), A(175, Ink));
         sketch.Line(VPath.Ellipse(cx, cy, core, core), Neon, 0.014f * size);
         sketch.Line(VPath.Arc(cx, cy, core, t * 120f % 360f, 55f), A(210, Color.White), 0.009f * size);
         if (flash > 0.05f)
-            sketch.Fill(VPath.Ellipse(cx, cy, 0.16f * radius * flash, 0.16f * radius * flash), (Tint)A((int)(230f * flash), Color.White));
+            sketch.Fill(VPath.Ellipse(cx, cy, 0.16f * radius * flash, 0.16f * radius * flash), A((int)(230f * flash), Color.White));
     }
 
     /// <summary>
