@@ -12,9 +12,9 @@ public static class AttractLoop
     public const string Invite = "TOQUE PARA COMEÇAR";
 
     private static readonly string[] Lines = ["Chame a turma", "Faça sua melhor pose", "Sua foto em segundos"];
-    private static readonly Color Ink = Color.FromArgb(13, 23, 19);
+    private static readonly Color Ink = Theme.Ink;
     private static readonly Color Deep = Color.FromArgb(6, 12, 9);
-    private static readonly Color Neon = Color.FromArgb(181, 255, 36);
+    private static readonly Color Neon = Theme.Neon;
     private static readonly Color Mint = Color.FromArgb(120, 230, 200);
 
     public static void Backdrop(Sketch sketch, float width, float height)

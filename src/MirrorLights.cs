@@ -4,7 +4,7 @@ using System.Drawing.Drawing2D;
 
 public static class MirrorLights
 {
-    private static readonly Color Neon = Color.FromArgb(181, 255, 36), Dim = Color.FromArgb(70, 96, 60), Hot = Color.FromArgb(246, 255, 224);
+    private static readonly Color Neon = Theme.Neon, Dim = Color.FromArgb(70, 96, 60), Hot = Color.FromArgb(246, 255, 224);
 
     /// Animated perimeter LEDs around the rectangular LCD, visible even when it is off (like
     /// the reference: glowing dots framing the preview). `level(progress, index)` 0..1.

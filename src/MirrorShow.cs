@@ -14,8 +14,8 @@ public sealed class MirrorShow
 
     static readonly string[] Middle = ["Agora uma careta!", "Todo mundo junto!", "Mais uma!", "Capricha na pose!"];
     static readonly string[] Cheers = ["Ficou incrível!", "Que foto!", "Uau!", "Perfeito!"];
-    static readonly Color Ink = Color.FromArgb(13, 23, 19);
-    static readonly Color Neon = Color.FromArgb(181, 255, 36);
+    static readonly Color Ink = Theme.Ink;
+    static readonly Color Neon = Theme.Neon;
     static readonly Color Mint = Color.FromArgb(120, 230, 200);
     static readonly Color Gold = Color.FromArgb(255, 206, 110);
     static readonly Color Paper = Color.FromArgb(250, 250, 244);
