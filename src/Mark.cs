@@ -33,7 +33,7 @@ public sealed record ClipMark(VPath? Path) : Mark;
 /// </summary>
 public sealed class Sketch : List<Mark>
 {
-	/// <summary>The transform in effect (set from _theSys while assembling, then each <see cref="Mark"/> records it).</summary>
+	/// <summary>The transform in effect (set while assembling, then each <see cref="Mark"/> records it).</summary>
 	public Matrix3x2 M = Matrix3x2.Identity;
 
 	/// <summary>
@@ -50,7 +50,7 @@ public sealed class Sketch : List<Mark>
 		return new PointF(v.X, v.Y);
 	}
 
-	/// <summary>fill(): the geometry with its tint, in world space.</summary>
+	/// <summary>The geometry with its tint, in world space.</summary>
 	public void Fill(VPath path, Tint tint)
 	{
 		var world = path.Map(M);
@@ -69,7 +69,7 @@ public sealed class Sketch : List<Mark>
 	}
 
 	/// <summary>
-	/// lineSeg()/drawLine(): a stroke. Width rides the same map as the geometry
+	/// A stroke. Width rides the same map as the geometry
 	/// (K) so strokes stay proportional to what they outline. `width` is
 	/// declared at 1-unit scale.
 	/// </summary>
@@ -79,7 +79,7 @@ public sealed class Sketch : List<Mark>
 	}
 
 	/// <summary>
-	/// shape(): fill then stroke — the common chrome pairing, here so the order
+	/// Fill then stroke — the common chrome pairing, here so the order
 	/// (fill under line) is stated once.
 	/// </summary>
 	public void Shape(VPath path, Tint fill, Color line, float width)
@@ -91,7 +91,7 @@ public sealed class Sketch : List<Mark>
 	}
 
 	/// <summary>
-	/// glyph()/glyphsFont()/text(): text at world (x,y) placed by the
+	/// Text at world (x,y) placed by the
 	/// current transform. HaloWidth is declared at 1-unit scale and scales
 	/// with K.
 	/// </summary>
@@ -104,7 +104,7 @@ public sealed class Sketch : List<Mark>
 	}
 
 	/// <summary>
-	/// picture(): an imported drawing slab. Rides the part's transform as
+	/// An imported drawing slab. Rides the part's transform as
 	/// given; no scaling is applied here.
 	/// </summary>
 	public void Picture(object image, RectangleF rect)
@@ -114,13 +114,13 @@ public sealed class Sketch : List<Mark>
 		Add(new PictureMark(image, rect, M));
 	}
 
-	/// <summary>drawClip(): open a clip over world <paramref name="path"/>.</summary>
+	/// <summary>Opens a clip over world <paramref name="path"/>.</summary>
 	public void Clip(VPath path)
 	{
 		Add(new ClipMark(path.Map(M)));
 	}
 
-	/// <summary>drawUnclip(): the matching close.</summary>
+	/// <summary>The matching close.</summary>
 	public void Unclip()
 	{
 		// A null path pops the most recent open clip, so every Clip needs one Unclip after it in
